@@ -52,6 +52,7 @@ public class ComicScene
     public CubismLookTarget lookTarget;
     public Live2DComicPageController comic;
     public Page[] pages;
+    public Live2DComicPageController.ComicPage[] comicPages;
     public Button nextButton;
     public Button previousButton;
     public Dropdown pageDirectory;
@@ -95,14 +96,15 @@ public class ComicScene
         scene.pageDirectory = CreateUi("Page Directory", root, new Rect(20f, 900f, 100f, 50f)).AddComponent<Dropdown>();
         scene.theEndImage = Create("The End", root);
         scene.clickClip = new AudioClip { name = "Click" };
-        EngineStandIn.Set(scene.comic, "pages", scene.pages.Select(page => new Live2DComicPageController.ComicPage
+        scene.comicPages = scene.pages.Select(page => new Live2DComicPageController.ComicPage
         {
             pageRoot = page.root,
             animator = page.animator,
             playTriggerName = "Play",
             finishedStateName = "End",
             pageTurnButton = page.pageTurnButton
-        }).ToArray());
+        }).ToArray();
+        EngineStandIn.Set(scene.comic, "pages", scene.comicPages);
         EngineStandIn.Set(scene.comic, "nextButton", scene.nextButton);
         EngineStandIn.Set(scene.comic, "previousButton", scene.previousButton);
         EngineStandIn.Set(scene.comic, "pageDirectoryDropdown", scene.pageDirectory);
