@@ -28,8 +28,9 @@ public class DialogueBubbleSequence : MonoBehaviour
     /// A timed bubble moves on only by itself, so a click advances only a bubble that waits for one,
     /// and never while look mode holds the sequence.
     /// </summary>
-    public bool CanManuallyAdvance =>
-        IsPlaying && !isPaused && bubbles[currentBubbleIndex].autoAdvanceDelay <= 0f;
+    public bool CanManuallyAdvance => IsPlaying && !isPaused && CurrentBubble.autoAdvanceDelay <= 0f;
+
+    private DialogueBubble CurrentBubble => bubbles[currentBubbleIndex];
 
     public bool Begin()
     {
@@ -57,7 +58,7 @@ public class DialogueBubbleSequence : MonoBehaviour
     public bool TryAdvanceAutomatically(out bool completed)
     {
         completed = false;
-        if (!IsPlaying || isPaused || bubbles[currentBubbleIndex].autoAdvanceDelay <= 0f)
+        if (!IsPlaying || isPaused || CurrentBubble.autoAdvanceDelay <= 0f)
         {
             return false;
         }
@@ -65,7 +66,7 @@ public class DialogueBubbleSequence : MonoBehaviour
         // Scaled time, so a bubble's time stands still while the settings menu has paused the
         // game. The trigger calls this once per frame.
         currentBubbleShownTime += Time.deltaTime;
-        if (currentBubbleShownTime < bubbles[currentBubbleIndex].autoAdvanceDelay)
+        if (currentBubbleShownTime < CurrentBubble.autoAdvanceDelay)
         {
             return false;
         }
