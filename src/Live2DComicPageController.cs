@@ -244,17 +244,6 @@ public class Live2DComicPageController : MonoBehaviour
         ResetEndingState();
         ResetAllPagesForReplay();
         ShowPage(pageIndex);
-
-        if (pageDirectoryDropdown != null)
-        {
-            // Sets the shown value without notifying listeners, because a notification would call
-            // back into SelectPageFromDirectory and reset the page again.
-            pageDirectoryDropdown.SetValueWithoutNotify(pageIndex);
-        }
-        if (pageDirectoryTMPDropdown != null)
-        {
-            pageDirectoryTMPDropdown.SetValueWithoutNotify(pageIndex);
-        }
     }
 
     public void SetDemoMode(bool enabled)
@@ -402,6 +391,17 @@ public class Live2DComicPageController : MonoBehaviour
         {
             if (pages[i] == null || pages[i].pageRoot == null) continue;
             pages[i].pageRoot.SetActive(i == currentPageIndex);
+        }
+
+        if (pageDirectoryDropdown != null)
+        {
+            // Sets the shown value without notifying listeners, because a notification would call
+            // back into SelectPageFromDirectory and reset the page again.
+            pageDirectoryDropdown.SetValueWithoutNotify(currentPageIndex);
+        }
+        if (pageDirectoryTMPDropdown != null)
+        {
+            pageDirectoryTMPDropdown.SetValueWithoutNotify(currentPageIndex);
         }
 
         PlayCurrentPageAnimation();

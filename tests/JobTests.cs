@@ -66,6 +66,12 @@ public class JobTests : SceneTest
         scene.comic.SelectPageByIndex(3);
         Assert.That(ShownPages(), Is.EqualTo(new[] { 1 }));
         Assert.That(log.ToString(), Does.Contain("Cannot select comic page index 3. This edition allows 3 page(s)."));
+        Send(1, "AnimationEvent_GoToNextPage");
+        EngineStandIn.ClickButton(Page(1).pageTurnButton);
+        Assert.That(scene.pageDirectory.value, Is.EqualTo(1), "the directory follows a turned page");
+        scene.pageDirectory.value = 0;
+        Assert.That(ShownPages(), Is.EqualTo(new[] { 1 }));
+        Assert.That(Page(1).animator.GetBool("Play"));
     }
 
     [Test]
