@@ -186,6 +186,10 @@ public class Live2DClickAnimationTrigger : MonoBehaviour
         {
             SetClickHintVisible(activeDialogueBubbleSequence.CanManuallyAdvance);
         }
+        else
+        {
+            SetClickHintVisible(!isClickLocked);
+        }
 
         // Automatic advancing takes priority. When it moves, this frame's pointer-down is not
         // read, so one frame cannot advance the sequence twice.

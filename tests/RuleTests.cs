@@ -64,6 +64,31 @@ public class ClickTriggerRules : SceneTest
         Click(ComicScene.BackgroundPoint);
         Assert.That(ShownPages(), Is.EqualTo(new[] { 1 }));
     }
+
+    [Test]
+    public void TheHintFollowsTheLockOnceTheMenuOrLookModeCloses()
+    {
+        GameObject hint = new GameObject("Hint");
+        Set(Page(1).clickTrigger, "clickHintIcon", hint);
+        Frames();
+        Click(ComicScene.ModelPoint);
+        scene.settings.OpenSettings();
+        Frames();
+        scene.settings.CloseSettings();
+        Frames(5);
+        Assert.That(hint.activeSelf, Is.False, "the page is locked");
+        Send(1, "AnimationEvent_UnlockClick");
+        scene.settings.OpenSettings();
+        Frames();
+        scene.settings.CloseSettings();
+        Frames(5);
+        Assert.That(hint.activeSelf, "after the menu");
+        scene.lookMode.OpenLookMode();
+        Frames();
+        scene.lookMode.CloseLookMode();
+        Frames(5);
+        Assert.That(hint.activeSelf, "after look mode");
+    }
 }
 
 public class DialogueRules : SceneTest
