@@ -366,11 +366,13 @@ public class Live2DAudioEventController : MonoBehaviour
         if (!shouldPlay || Time.unscaledTime < rule.nextPlayTime) return;
 
         // With the defaults and a shake of 450, the level is 0.05 + 450 × 0.004 = 1.85, clamped to
-        // 1. This is then scaled by the rule and master volumes.
+        // 1. This is then scaled by the rule and master volumes. The one-shot is heard at the
+        // source's volume times this scale, so the source, silenced on enable, plays at full volume.
         float volume = Mathf.Clamp(
             rule.minimumVolume + shake * rule.shakeToVolume,
             rule.minimumVolume,
             rule.maximumVolume);
+        rule.source.volume = 1f;
         rule.source.PlayOneShot(rule.clip, volume * rule.volume * masterVolume);
 
         // With the defaults and a shake of 450, the interval is 0.6 − 0.45 = 0.15 s, floored at

@@ -8,8 +8,9 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        /// <summary>Every one-shot this source played, with its volume scale, in order.</summary>
-        public readonly List<(AudioClip clip, float volumeScale)> playedOneShots = new List<(AudioClip, float)>();
+        /// <summary>Every one-shot this source played, in order, with the volume it is heard at: as in
+        /// Unity, the source's volume times the one-shot's volume scale.</summary>
+        public readonly List<(AudioClip clip, float volume)> playedOneShots = new List<(AudioClip, float)>();
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -21,7 +22,7 @@ namespace UnityEngine
 
         public void Stop() => isPlaying = false;
 
-        public void PlayOneShot(AudioClip clip, float volumeScale) => playedOneShots.Add((clip, volumeScale));
+        public void PlayOneShot(AudioClip clip, float volumeScale) => playedOneShots.Add((clip, volume * volumeScale));
     }
 
     public static class AudioListener

@@ -279,7 +279,7 @@ public class SoundRules : SceneTest
         Assert.That(hover.isPlaying, Is.False);
         // 720 px/s is a shake of 420: volume min(0.05 + 420 x 0.004, 1) x 0.5, every 0.6 - 0.42 s.
         Assert.That(interval.playedOneShots, Has.Count.EqualTo(3));
-        Assert.That(interval.playedOneShots[0].volumeScale, Is.EqualTo(0.5f));
+        Assert.That(interval.playedOneShots[0].volume, Is.EqualTo(0.5f));
         scene.lookMode.CloseLookMode();
         Shake(12f, 30);
         Assert.That(interval.playedOneShots, Has.Count.EqualTo(3));
