@@ -577,6 +577,11 @@ public class Live2DClickAnimationTrigger : MonoBehaviour
         dialogueEventStateHash = stateInfo.fullPathHash;
         dialogueEventSequenceIndex = dialogueIndex;
 
+        if (activeDialogueBubbleSequence != null)
+        {
+            activeDialogueBubbleSequence.Cancel();
+        }
+
         activeDialogueBubbleSequence = dialogueBubbleSequences[dialogueIndex];
 
         // The page locks while bubbles play, and the unlock event is disarmed so clip events
